@@ -120,10 +120,10 @@ namespace BoardSAMLUtils
         public static SAMLSettings DeserializeSAMLSettings(this SAMLSettings settings, String filename)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(SAMLSettings));
-            StreamReader reader = new StreamReader(filename);
-            SAMLSettings settings_ = (SAMLSettings)serializer.Deserialize(reader);
-            reader.Close();
-            return settings_;
+            using (StreamReader reader = new StreamReader(filename))
+            {
+                return (SAMLSettings)serializer.Deserialize(reader);
+            }
         }
     }
 }

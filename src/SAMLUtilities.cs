@@ -136,9 +136,10 @@ namespace BoardSAMLUtils
 
                 if (settings.DecryptAssertions)
                 {
+                    X509Certificate2 encryptCert = CertificateUtils.CreateCertificate(settings.EncryptCertificatePath, settings.EncryptCertificatePassword, settings.EncryptCertificateHandle);
                     foreach (EncryptedAssertion encAssertion in response.GetEncryptedAssertions())
                     {
-                        Assertion assertion = encAssertion.Decrypt(idpCert.PrivateKey, new EncryptionMethod(idpCert.GetKeyAlgorithm()));
+                        Assertion assertion = encAssertion.Decrypt(encryptCert.PrivateKey, new EncryptionMethod(EncryptedXml.XmlEncRSAOAEPUrl));
                         assertions.Add(assertion);
                     }
                 }

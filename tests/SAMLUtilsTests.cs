@@ -21,7 +21,7 @@ namespace BoardSAMLUtils.Tests
         private static SAMLSettings Settings(bool signRequest, String signCertificatePath, bool decryptAssertions)
         {
             return new SAMLSettings("https://idp.example.com/sso", IdpPfx, "https://sp.example.com", "https://sp.example.com/issuer",
-                signRequest, signCertificatePath, "secret", null, false, null, null, null, decryptAssertions, DateTime.UtcNow,
+                signRequest, signCertificatePath, "secret", null, false, SpPfx, "secret", null, decryptAssertions, DateTime.UtcNow,
                 "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST", "2.0", true, "https://sp.example.com/acs") { UseSHA256 = true };
         }
 
@@ -40,7 +40,7 @@ namespace BoardSAMLUtils.Tests
                 + "' NotOnOrAfter='" + XmlConvert.ToString(notOnOrAfter, XmlDateTimeSerializationMode.Utc) + "'/></saml:Assertion>";
         }
 
-        // A Response with the assertions, and one encrypted to idp.pfx for encryptedUser, signed by idp.pfx.
+        // A Response with the assertions, and one encrypted to sp.pfx for encryptedUser, signed by idp.pfx.
         private static XmlDocument SignedResponse(String encryptedUser, params String[] assertions)
         {
             X509Certificate2 idp = new X509Certificate2(IdpPfx, String.Empty);
@@ -48,7 +48,7 @@ namespace BoardSAMLUtils.Tests
                 + String.Concat(assertions) + "</samlp:Response>");
             if (encryptedUser != null)
             {
-                EncryptedData data = new EncryptedXml().Encrypt(Load(Assertion(encryptedUser, DateTime.UtcNow.AddMinutes(5))).DocumentElement, idp);
+                EncryptedData data = new EncryptedXml().Encrypt(Load(Assertion(encryptedUser, DateTime.UtcNow.AddMinutes(5))).DocumentElement, new X509Certificate2(SpPfx, "secret"));
                 XmlElement encrypted = document.CreateElement("saml", "EncryptedAssertion", Saml);
                 encrypted.AppendChild(document.ImportNode(data.GetXml(), true));
                 document.DocumentElement.AppendChild(encrypted);
